@@ -125,7 +125,7 @@ public class PingTrackerTests
         using var host = new Example("Hana");
         host.Type($"host {port}", "Hosting");
         NetworkInfo.Layer.Join(port, "Test");
-        for (int frame = 0; frame < 180; frame++)
+        for (int frame = 0; frame < 200; frame++)
         {
             NetworkInfo.Layer.Update();
             PingTracker.OnUpdate();

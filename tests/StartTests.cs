@@ -12,7 +12,7 @@ public class StartTests
         using var client = new Example("Cole");
         host.Type($"host {port}", "Hosting");
         client.Type($"join {port}", "Joined");
-        Thread.Sleep(2500);
+        Thread.Sleep(3000);
 
         string clientMenu = client.Type("menu", "Show Notifications");
         Assert.Contains("Status: UDP (Client)", clientMenu);

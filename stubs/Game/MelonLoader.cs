@@ -58,7 +58,7 @@ public class MelonPreferences_Category
         var table = new TomlTable();
         foreach (var (identifier, value) in _entries) table.PutValue(identifier, value());
         document.PutValue(_identifier, table);
-        Directory.CreateDirectory("UserData");
+        Directory.CreateDirectory(Path.GetDirectoryName(MelonPreferences.FilePath)!);
         File.WriteAllText(MelonPreferences.FilePath, document.SerializedValue);
         if (printmsg) MelonLogger.Msg($"Saved {MelonPreferences.FilePath}");
     }

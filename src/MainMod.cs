@@ -73,7 +73,7 @@ public class MainMod : MelonMod
     {
         ModuleMessageManager.RegisterHandler<PingMessageHandler>();
         // Clears tracked stats on disconnect so old values are not shown offline.
-        MultiplayerHooking.OnDisconnected += (ServerEvent)PingTracker.Reset;
+        MultiplayerHooking.OnDisconnected += PingTracker.Reset;
     }
 
     private void TryInitBoneLib()
@@ -101,10 +101,10 @@ public class MainMod : MelonMod
     {
         // This level hook exists only when BoneLib is found. OnSceneWasLoaded does the same
         // refresh either way.
-        Hooking.OnLevelLoaded += (Action<LevelInfo>)RbOnLevelLoaded;
+        Hooking.OnLevelLoaded += OnLevelLoaded;
     }
 
-    private static void RbOnLevelLoaded(LevelInfo _)
+    private static void OnLevelLoaded(LevelInfo _)
     {
         try
         {

@@ -28,9 +28,9 @@ internal static class BoneMenuIntegration
         _mainPage = BoneLib.BoneMenu.Page.Root.CreatePage("Fusion Ping", new Color(0.0f, 0.9f, 0.6f), 0, true);
 
         // Status elements
-        _statusElem = _mainPage.CreateFunction("Status: Offline", Color.gray, (Action)RefreshStatus);
-        _pingElem = _mainPage.CreateFunction("Ping: -- ms", Color.gray, (Action)RefreshStatus);
-        _trafficElem = _mainPage.CreateFunction("Traffic: 0.0 / 0.0 KB/s", Color.gray, (Action)RefreshStatus);
+        _statusElem = _mainPage.CreateFunction("Status: Offline", Color.gray, RefreshStatus);
+        _pingElem = _mainPage.CreateFunction("Ping: -- ms", Color.gray, RefreshStatus);
+        _trafficElem = _mainPage.CreateFunction("Traffic: 0.0 / 0.0 KB/s", Color.gray, RefreshStatus);
 
         // Player Pings page
         _playersPage = _mainPage.CreatePage("Player Pings", Color.cyan, 0, true);
@@ -47,7 +47,7 @@ internal static class BoneMenuIntegration
         BuildAlertPage(alertPage);
 
         // Global Toggles
-        _mainPage.CreateBool("Mod Enabled", Color.white, ModConfig.IsModEnabled, (Action<bool>)((val) =>
+        _mainPage.CreateBool("Mod Enabled", Color.white, ModConfig.IsModEnabled, (val) =>
         {
             if (ModConfig.Enabled is not null) ModConfig.Enabled.Value = val;
             // Every setting change is written to disk right away, so a crash keeps the last
@@ -55,34 +55,34 @@ internal static class BoneMenuIntegration
             ModConfig.PrefCategory?.SaveToFile(true);
             PingHud.MarkDirty();
             NotificationHelper.Show("Fusion Ping", val ? "Mod ENABLED" : "Mod DISABLED", BoneLib.Notifications.NotificationType.Information, 2.5f);
-        }));
+        });
 
-        _mainPage.CreateBool("Show Notifications", Color.white, ModConfig.IsShowNotifications, (Action<bool>)((val) =>
+        _mainPage.CreateBool("Show Notifications", Color.white, ModConfig.IsShowNotifications, (val) =>
         {
             if (ModConfig.ShowNotifications is not null) ModConfig.ShowNotifications.Value = val;
             ModConfig.PrefCategory?.SaveToFile(true);
-        }));
+        });
 
         // Subscribe to live tracker updates to refresh menu values
-        PingTracker.OnStatsUpdated += (Action)RefreshStatus;
+        PingTracker.OnStatsUpdated += RefreshStatus;
 
         RefreshStatus();
     }
 
     private static void BuildHudPage(BoneLib.BoneMenu.Page page)
     {
-        page.CreateBool("VR HUD Enabled", Color.green, ModConfig.IsHudEnabled, (Action<bool>)((val) =>
+        page.CreateBool("VR HUD Enabled", Color.green, ModConfig.IsHudEnabled, (val) =>
         {
             if (ModConfig.HudEnabled is not null) ModConfig.HudEnabled.Value = val;
             ModConfig.PrefCategory?.SaveToFile(true);
             PingHud.MarkDirty();
-        }));
+        });
 
         // Anchor Mode Cycle
         BoneLib.BoneMenu.FunctionElement? anchorBtn = null;
         // The button is declared null first so the lambda can capture it and rename itself after
         // each click.
-        anchorBtn = page.CreateFunction($"Anchor: {ModConfig.ActiveHudAnchor}", Color.cyan, (Action)(() =>
+        anchorBtn = page.CreateFunction($"Anchor: {ModConfig.ActiveHudAnchor}", Color.cyan, () =>
         {
             // Wraps 0→1→2→0. The modulus must match the number of anchor modes, or new modes are
             // never reached.
@@ -91,41 +91,41 @@ internal static class BoneMenuIntegration
             ModConfig.PrefCategory?.SaveToFile(true);
             if (anchorBtn is not null) anchorBtn.ElementName = $"Anchor: {ModConfig.ActiveHudAnchor}";
             PingHud.MarkDirty();
-        }));
+        });
 
         // Head Corner Cycle
         BoneLib.BoneMenu.FunctionElement? cornerBtn = null;
-        cornerBtn = page.CreateFunction($"Head Corner: {ModConfig.ActiveHeadCorner}", Color.cyan, (Action)(() =>
+        cornerBtn = page.CreateFunction($"Head Corner: {ModConfig.ActiveHeadCorner}", Color.cyan, () =>
         {
             // Four corners, wrapping 3→0.
             int next = ((int)ModConfig.ActiveHeadCorner + 1) % 4;
             if (ModConfig.HeadCorner is not null) ModConfig.HeadCorner.Value = next;
             ModConfig.PrefCategory?.SaveToFile(true);
             if (cornerBtn is not null) cornerBtn.ElementName = $"Head Corner: {ModConfig.ActiveHeadCorner}";
-        }));
+        });
 
         // Only in Server
-        page.CreateBool("Show Only In Server", Color.white, ModConfig.IsHudOnlyInServer, (Action<bool>)((val) =>
+        page.CreateBool("Show Only In Server", Color.white, ModConfig.IsHudOnlyInServer, (val) =>
         {
             if (ModConfig.HudOnlyInServer is not null) ModConfig.HudOnlyInServer.Value = val;
             ModConfig.PrefCategory?.SaveToFile(true);
             PingHud.MarkDirty();
-        }));
+        });
 
         // Show Details (Loss% & Bandwidth)
-        page.CreateBool("Show Loss & KB/s", Color.white, ModConfig.IsHudShowDetails, (Action<bool>)((val) =>
+        page.CreateBool("Show Loss & KB/s", Color.white, ModConfig.IsHudShowDetails, (val) =>
         {
             if (ModConfig.HudShowDetails is not null) ModConfig.HudShowDetails.Value = val;
             ModConfig.PrefCategory?.SaveToFile(true);
             PingHud.MarkDirty();
-        }));
+        });
 
         // HUD Size / Scale page
         var scalePage = page.CreatePage("HUD Size / Scale", Color.white, 0, true);
         BoneLib.BoneMenu.FunctionElement? scaleDisplay = null;
-        scaleDisplay = scalePage.CreateFunction($"Current Size: {ModConfig.ActiveHudScale:0.00}x", Color.cyan, (Action)(() => { }));
+        scaleDisplay = scalePage.CreateFunction($"Current Size: {ModConfig.ActiveHudScale:0.00}x", Color.cyan, () => { });
 
-        scalePage.CreateFunction("+ Increase Size (+0.15x)", Color.green, (Action)(() =>
+        scalePage.CreateFunction("+ Increase Size (+0.15x)", Color.green, () =>
         {
             float cur = ModConfig.ActiveHudScale;
             // Same 0.3–3.0 range as the buttons below; for example 2.95 + 0.15 clamps to 3.0.
@@ -133,42 +133,41 @@ internal static class BoneMenuIntegration
             if (ModConfig.HudScale is not null) ModConfig.HudScale.Value = next;
             ModConfig.PrefCategory?.SaveToFile(true);
             if (scaleDisplay is not null) scaleDisplay.ElementName = $"Current Size: {next:0.00}x";
-        }));
+        });
 
-        scalePage.CreateFunction("- Decrease Size (-0.15x)", Color.yellow, (Action)(() =>
+        scalePage.CreateFunction("- Decrease Size (-0.15x)", Color.yellow, () =>
         {
             float cur = ModConfig.ActiveHudScale;
             float next = Math.Clamp(cur - 0.15f, 0.3f, 3.0f);
             if (ModConfig.HudScale is not null) ModConfig.HudScale.Value = next;
             ModConfig.PrefCategory?.SaveToFile(true);
             if (scaleDisplay is not null) scaleDisplay.ElementName = $"Current Size: {next:0.00}x";
-        }));
+        });
 
-        foreach (float preset in new float[]{0.5f, 0.75f, 1.0f, 1.25f, 1.5f, 2.0f, 2.5f})
+        foreach (float val in new float[]{0.5f, 0.75f, 1.0f, 1.25f, 1.5f, 2.0f, 2.5f})
         {
-            float val = preset;
             // Green marks the 1.0x default. The tolerance check avoids exact float equality.
-            scalePage.CreateFunction($"Preset: {val:0.00}x", Math.Abs(val - 1.0f) < 0.01f ? Color.green : Color.white, (Action)(() =>
+            scalePage.CreateFunction($"Preset: {val:0.00}x", Math.Abs(val - 1.0f) < 0.01f ? Color.green : Color.white, () =>
             {
                 if (ModConfig.HudScale is not null) ModConfig.HudScale.Value = val;
                 ModConfig.PrefCategory?.SaveToFile(true);
                 // Presets are written without clamping, so every preset must stay within 0.3–3.0.
                 if (scaleDisplay is not null) scaleDisplay.ElementName = $"Current Size: {val:0.00}x";
                 NotificationHelper.ShowSuccess("HUD Size", $"Set to {val:0.00}x");
-            }));
+            });
         }
 
         // Hand Surface Offset page
         var offsetPage = page.CreatePage("Hand Surface Offset", Color.white, 0, true);
         BoneLib.BoneMenu.FunctionElement? offsetDisplay = null;
         // Offsets are stored in metres and shown in centimetres: 0.042 shows as 4.2 cm.
-        offsetDisplay = offsetPage.CreateFunction($"Avatar Offset: {ModConfig.GetHandOffsetForAvatar(PingHud.GetCurrentAvatarId()) * 100f:0.0} cm", Color.cyan, (Action)(() =>
+        offsetDisplay = offsetPage.CreateFunction($"Avatar Offset: {ModConfig.GetHandOffsetForAvatar(PingHud.GetCurrentAvatarId()) * 100f:0.0} cm", Color.cyan, () =>
         {
             // Refresh display when clicked
             if (offsetDisplay is not null) offsetDisplay.ElementName = $"Avatar Offset: {ModConfig.GetHandOffsetForAvatar(PingHud.GetCurrentAvatarId()) * 100f:0.0} cm";
-        }));
+        });
 
-        offsetPage.CreateFunction("+ Move Further (+0.5 cm)", Color.green, (Action)(() =>
+        offsetPage.CreateFunction("+ Move Further (+0.5 cm)", Color.green, () =>
         {
             string id = PingHud.GetCurrentAvatarId();
             float cur = ModConfig.GetHandOffsetForAvatar(id);
@@ -177,30 +176,29 @@ internal static class BoneMenuIntegration
             float next = Math.Clamp(cur + 0.005f, 0.005f, 0.25f);
             ModConfig.SetHandOffsetForAvatar(id, next);
             if (offsetDisplay is not null) offsetDisplay.ElementName = $"Avatar Offset: {next * 100f:0.0} cm";
-        }));
+        });
 
-        offsetPage.CreateFunction("- Move Closer (-0.5 cm)", Color.yellow, (Action)(() =>
+        offsetPage.CreateFunction("- Move Closer (-0.5 cm)", Color.yellow, () =>
         {
             string id = PingHud.GetCurrentAvatarId();
             float cur = ModConfig.GetHandOffsetForAvatar(id);
             float next = Math.Clamp(cur - 0.005f, 0.005f, 0.25f);
             ModConfig.SetHandOffsetForAvatar(id, next);
             if (offsetDisplay is not null) offsetDisplay.ElementName = $"Avatar Offset: {next * 100f:0.0} cm";
-        }));
+        });
 
-        foreach (float preset in new float[]{0.025f, 0.042f, 0.070f, 0.100f, 0.150f, 0.200f})
+        foreach (float val in new float[]{0.025f, 0.042f, 0.070f, 0.100f, 0.150f, 0.200f})
         {
-            float val = preset;
             // Green marks the 0.042 m (4.2 cm) global default.
-            offsetPage.CreateFunction($"Preset: {val * 100f:0.0} cm", Math.Abs(val - 0.042f) < 0.001f ? Color.green : Color.white, (Action)(() =>
+            offsetPage.CreateFunction($"Preset: {val * 100f:0.0} cm", Math.Abs(val - 0.042f) < 0.001f ? Color.green : Color.white, () =>
             {
                 ModConfig.SetHandOffsetForAvatar(PingHud.GetCurrentAvatarId(), val);
                 if (offsetDisplay is not null) offsetDisplay.ElementName = $"Avatar Offset: {val * 100f:0.0} cm";
                 NotificationHelper.ShowSuccess("Hand Offset", $"Saved {val * 100f:0.0} cm for this avatar");
-            }));
+            });
         }
 
-        offsetPage.CreateFunction("Reset This Avatar", Color.red, (Action)(() =>
+        offsetPage.CreateFunction("Reset This Avatar", Color.red, () =>
         {
             string id = PingHud.GetCurrentAvatarId();
             ModConfig.ResetHandOffsetForAvatar(id);
@@ -209,41 +207,39 @@ internal static class BoneMenuIntegration
             float def = ModConfig.GetHandOffsetForAvatar(id);
             if (offsetDisplay is not null) offsetDisplay.ElementName = $"Avatar Offset: {def * 100f:0.0} cm";
             NotificationHelper.Show("Hand Offset", "Reset to default for this avatar");
-        }));
+        });
     }
 
     private static void BuildAlertPage(BoneLib.BoneMenu.Page page)
     {
-        page.CreateBool("Lag Spike Alerts", Color.yellow, ModConfig.IsHighPingAlertEnabled, (Action<bool>)((val) =>
+        page.CreateBool("Lag Spike Alerts", Color.yellow, ModConfig.IsHighPingAlertEnabled, (val) =>
         {
             if (ModConfig.HighPingAlertEnabled is not null) ModConfig.HighPingAlertEnabled.Value = val;
             ModConfig.PrefCategory?.SaveToFile(true);
-        }));
+        });
 
         // High Ping Threshold
         var thresholdPage = page.CreatePage("Ping Threshold (ms)", Color.white, 0, true);
-        foreach (int t in new int[]{100, 150, 180, 250, 350})
+        foreach (int val in new int[]{100, 150, 180, 250, 350})
         {
-            int val = t;
-            thresholdPage.CreateFunction($"{val} ms", val == 180 ? Color.green : Color.white, (Action)(() =>
+            thresholdPage.CreateFunction($"{val} ms", val == 180 ? Color.green : Color.white, () =>
             {
                 if (ModConfig.HighPingThresholdMs is not null) ModConfig.HighPingThresholdMs.Value = val;
                 ModConfig.PrefCategory?.SaveToFile(true);
                 NotificationHelper.ShowSuccess("Ping Alert", $"Threshold set to {val} ms");
-            }));
+            });
         }
 
         // Packet Loss Threshold
         var lossPage = page.CreatePage("Packet Loss Threshold (%)", Color.white, 0, true);
-        foreach (float l in new float[]{2.0f, 5.0f, 10.0f})
+        foreach (float val in new float[]{2.0f, 5.0f, 10.0f})
         {
-            float val = l;
-            lossPage.CreateFunction($"{val:0.0}%", val == 5.0f ? Color.green : Color.white, (Action)(() =>
+            lossPage.CreateFunction($"{val:0.0}%", val == 5.0f ? Color.green : Color.white, () =>
             {
                 if (ModConfig.PacketLossAlertThresholdPct is not null) ModConfig.PacketLossAlertThresholdPct.Value = val;
                 ModConfig.PrefCategory?.SaveToFile(true);
                 NotificationHelper.ShowSuccess("Loss Alert", $"Threshold set to {val:0.0}%");
-            }));
+            });
         }
     }
 
@@ -302,11 +298,11 @@ internal static class BoneMenuIntegration
             // the refresh button at the top.
             _playersPage.RemoveAll();
 
-            _playersPage.CreateFunction(">> Refresh Player List <<", Color.cyan, (Action)RefreshPlayersPage);
+            _playersPage.CreateFunction(">> Refresh Player List <<", Color.cyan, RefreshPlayersPage);
 
             if (!PingTracker.IsConnected)
             {
-                _playersPage.CreateFunction("Not connected to a server.", Color.gray, (Action)(() => { }));
+                _playersPage.CreateFunction("Not connected to a server.", Color.gray, () => { });
                 return;
             }
 
@@ -314,7 +310,7 @@ internal static class BoneMenuIntegration
             var players = PingTracker.PlayerStats.Values.OrderByDescending(p => p.PingMs).ToList();
             if (players.Count == 0)
             {
-                _playersPage.CreateFunction("No remote connections yet.", Color.gray, (Action)(() => { }));
+                _playersPage.CreateFunction("No remote connections yet.", Color.gray, () => { });
                 return;
             }
 
@@ -324,12 +320,12 @@ internal static class BoneMenuIntegration
                 string dispText = $"{p.Name}: {pingStr} (Loss {p.PacketLossPct:0.0}%)";
                 Color color = PingTracker.GetPingColor(p.PingMs, p.PacketLossPct);
 
-                _playersPage.CreateFunction(dispText, color, (Action)(() =>
+                _playersPage.CreateFunction(dispText, color, () =>
                 {
                     // Captures the player stats from when the list was built. Tapping shows that
                     // snapshot until the list is refreshed.
                     NotificationHelper.Show(p.Name, $"Ping: {pingStr}\nLoss: {p.PacketLossPct:0.0}%\nIN {p.InKBps:0.0} OUT {p.OutKBps:0.0} KB/s");
-                }));
+                });
             }
         }
         catch (Exception ex)

@@ -94,10 +94,10 @@ namespace FusionPing
             else
             {
                 // Wrist offsets with hand size compensation
-                float yRot = ModConfig.ActiveHudAnchor == HudAnchorMode.RightWrist ? -90f : 90f;
+                float zRot = ModConfig.ActiveHudAnchor == HudAnchorMode.RightWrist ? -90f : 90f;
                 float wristHandDepth = ModConfig.GetHandOffsetForAvatar(GetCurrentAvatarId());
                 _hudObj.transform.localPosition = new Vector3(0f, 0f, -(wristHandDepth * handScale));
-                _hudObj.transform.localRotation = Quaternion.Euler(0f, 0f, yRot);
+                _hudObj.transform.localRotation = Quaternion.Euler(0f, 0f, zRot);
             }
 
             // Text is rebuilt only when stats were updated or the HUD was recreated, not every
@@ -148,10 +148,10 @@ namespace FusionPing
             }
             else
             {
-                float yRot = ModConfig.ActiveHudAnchor == HudAnchorMode.RightWrist ? -90f : 90f;
+                float zRot = ModConfig.ActiveHudAnchor == HudAnchorMode.RightWrist ? -90f : 90f;
                 float initHand = ModConfig.GetHandOffsetForAvatar(GetCurrentAvatarId());
                 _hudObj.transform.localPosition = new Vector3(0f, 0f, -initHand);
-                _hudObj.transform.localRotation = Quaternion.Euler(0f, 0f, yRot);
+                _hudObj.transform.localRotation = Quaternion.Euler(0f, 0f, zRot);
             }
             
             _tmp = _hudObj.AddComponent<TextMeshPro>();
